@@ -40,6 +40,7 @@ namespace ralvelin.com.conexao
             CM = new OleDbCommand();
             CM.Connection = CN;
             CM.CommandTimeout = 4000;
+            CMSQL = new SqlCommand();
         }
 
         #region conectar
@@ -568,7 +569,7 @@ namespace ralvelin.com.conexao
             DataTable dt = new DataTable();
             CM.CommandType = CommandType.Text;
             CM.CommandText = sQuery;
-            DA.SelectCommand = CM;
+            DA = new OleDbDataAdapter(CM);
             DA.Fill(dt);
             DA.Dispose();
 
@@ -593,7 +594,7 @@ namespace ralvelin.com.conexao
             CM.CommandType = CommandType.Text;
             CM.CommandText = Query;
 
-            DA.SelectCommand = CM;
+            DA = new OleDbDataAdapter(CM);
             DA.Fill(dt);
             DA.Dispose();
 
@@ -609,8 +610,7 @@ namespace ralvelin.com.conexao
 
         public String ExecuteProcedureXML(String sQuery)
         {
-            CNSQL = new SqlConnection(ConString);
-            CMSQL = new SqlCommand();
+            CNSQL = new SqlConnection(ConfigurationManager.ConnectionStrings["CON_SQL"].ConnectionString);
             CMSQL.Connection = CNSQL;
             CMSQL.CommandTimeout = 4000;
             sQuery = "[" + sQuery + "]";
@@ -641,7 +641,6 @@ namespace ralvelin.com.conexao
             string conexaotmp = ConfigurationManager.ConnectionStrings["CON_SQL"].ConnectionString;
 
             CNSQL = new SqlConnection(conexaotmp);
-            CMSQL = new SqlCommand();
             CMSQL.Connection = CNSQL;
             CMSQL.CommandTimeout = 4000;
 
@@ -723,13 +722,11 @@ namespace ralvelin.com.conexao
         public void ParameterAddSQL(string paramName, Type type, Object valor)
         {
             if (type == typeof(System.Nullable<long>) || type == typeof(long))
-                this.ParameterAdd(paramName, (System.Nullable<long>)valor);
+                this.ParameterAddSQL(paramName, (System.Nullable<long>)valor);
             else if (type == typeof(System.Nullable<int>) || type == typeof(int))
-                this.ParameterAdd(paramName, (System.Nullable<int>)valor);
+                this.ParameterAddSQL(paramName, (System.Nullable<int>)valor);
             else if (type == typeof(System.Nullable<DateTime>) || type == typeof(DateTime))
-                this.ParameterAdd(paramName, (System.Nullable<DateTime>)valor);
-            else if (type == typeof(System.Nullable<double>) || type == typeof(double))
-                this.ParameterAdd(paramName, (System.Nullable<double>)valor);
+                this.ParameterAddSQL(paramName, (System.Nullable<DateTime>)valor);
             else
                 CMSQL.Parameters.AddWithValue(paramName, type).Value = valor;
         }
@@ -821,7 +818,7 @@ namespace ralvelin.com.conexao
         {
             if (CN.State.ToString() == "Open")
             {
-                CloseConection();
+                CN.Close();
             }
         }
 
