@@ -272,6 +272,7 @@ namespace ralvelin.com.conexao
                             else if (c.tipoFiltro == dbquery.tipoFiltro.conteudo)
                             {
                                 whe = whe + " " + wheseq + " " + c.conteudo;
+                                wheseq = "and";
                             }
                             else
                             {

@@ -144,7 +144,7 @@ namespace ralvelin.com.conexao
 
         public void refer_Add(string nome, string refnome, string reftabela, string tipo = "", bool retorna = true)
         {
-            // Matches by name only. An existing field keeps its reftabela, tipoRef and retorna.
+            // Matches by name only. An existing field keeps its tipoRef and retorna.
             var i = campo_existe(_conteudo.tabelas[index], nome);
             if (i == -1)
             {
@@ -154,6 +154,7 @@ namespace ralvelin.com.conexao
             {
                 _conteudo.tabelas[index].campos[i].referencia = true;
                 _conteudo.tabelas[index].campos[i].refnome = refnome;
+                _conteudo.tabelas[index].campos[i].reftabela = reftabela;
 
             }
         }

@@ -265,6 +265,7 @@ namespace ralvelin.portal.conexao
                             else if (cpo.tipoFiltro == dbquery.tipoFiltro.conteudo)
                             {
                                 sWhere = sWhere + " " + sWhereCampos + " " + cpo.conteudo;
+                                sWhereCampos = "and";
                             }
                             else
                             {
