@@ -1,9 +1,19 @@
 using System;
 using System.Data;
 using ralvelin.com.conexao;
+using ralvelin.portal.conexao;
 
 namespace example
 {
+    class ClienteContexto : DbContextcs
+    {
+        public DataTable Cliente(int id)
+        {
+            ParameterAdd("@id", (int?)id);
+            return ExecuteQuery("select nome, cidade from cliente where id = @id");
+        }
+    }
+
     class Program
     {
         static void Main()
@@ -40,6 +50,8 @@ namespace example
             query.Campo_Add("nome");
             query.Ordenacao_Add("cliente.nome", "desc");
             Imprimir("paginação", con.ExecuteQuery(query));
+
+            Imprimir("contexto derivado de DbContextcs, cliente 2", new ClienteContexto().Cliente(2));
         }
 
         static void Imprimir(string titulo, DataTable dt)

@@ -61,7 +61,6 @@ namespace tests
         [Fact]
         public void ProcedureComParametrosDeSaida()
         {
-            Banco.Proc("saida", "select @a * 2 as cod, 'ok ' || @a as msg");
             var con = Banco.Con();
             con.ParameterAdd("a", (int?)21);
             string msg = "";

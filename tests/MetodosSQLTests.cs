@@ -22,7 +22,6 @@ namespace tests
         [Fact]
         public void ProcedureXMLDevolveOXMLDasLinhas()
         {
-            Banco.Proc("itens_xml", "select '<item id=\"' || id || '\">' || nome || '</item>' from item order by id");
             Assert.Equal("<item id=\"1\">a</item><item id=\"2\">b</item>", Banco.Con().ExecuteProcedureXML("itens_xml"));
         }
 

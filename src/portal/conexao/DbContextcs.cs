@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using ralvelin.com.conexao;
 namespace ralvelin.portal.conexao
 {
-    abstract class DbContextcs
+    public abstract class DbContextcs
     {
         private readonly SqlConnection CN = null;
         private SqlDataAdapter DA = null;
@@ -25,13 +25,14 @@ namespace ralvelin.portal.conexao
         {
             ConString = System.Configuration.ConfigurationManager.AppSettings["DB_STRING2"];
             CN = new SqlConnection(ConString);
+            CM = new SqlCommand();
+            CM.Connection = CN;
         }
 
         public void OpenConection()
         {
             if (nrConnection == 0)
             {
-                CM = new SqlCommand();
                 DA = new SqlDataAdapter();
                 CN.Open();
                 CM.Connection = CN;
@@ -555,7 +556,7 @@ namespace ralvelin.portal.conexao
             DataTable DT = new DataTable();
             CM.CommandType = CommandType.Text;
             CM.CommandText = sqlQuery;
-            DA.SelectCommand = CM;
+            DA = new SqlDataAdapter(CM);
             DA.Fill(DT);
             DA.Dispose();
 
@@ -578,7 +579,7 @@ namespace ralvelin.portal.conexao
             DataTable DT = new DataTable();
             CM.CommandType = CommandType.Text;
             CM.CommandText = Query;
-            DA.SelectCommand = CM;
+            DA = new SqlDataAdapter(CM);
             DA.Fill(DT);
             DA.Dispose();
 
@@ -647,7 +648,7 @@ namespace ralvelin.portal.conexao
         public void DR_finaliza()
         {
             if (CN.State.ToString() == "Open")
-                CloseConection();
+                CN.Close();
         }
 
         public int ExecuteFunction(string sQuery)
