@@ -53,6 +53,8 @@ namespace System.Data.SqlClient
 
     public class SqlCommand : StandInCommand<SqlCommand, SqlConnection, SqlTransaction, SqlParameter, SqlParameterCollection>
     {
+        internal override bool Posicional => false;
+
         public SqlDataReader ExecuteReader() => new SqlDataReader(Results(out _));
 
         /// <summary>

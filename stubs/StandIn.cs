@@ -116,6 +116,11 @@ namespace stubs
 
         internal abstract List<DataTable> Results(out int changed);
 
+        /// <summary>
+        /// Whether ? markers in a text command take the parameters in order, as in OLE DB.
+        /// </summary>
+        internal virtual bool Posicional => true;
+
         public int ExecuteNonQuery()
         {
             Results(out int changed);
@@ -124,8 +129,8 @@ namespace stubs
 
         /// <summary>
         /// Runs the command on the connection, inside its open transaction, and gives every result
-        /// as a table. Parameters whose Direction is not Input take the same-named columns of the
-        /// first row of the last result.
+        /// as a table. Output parameters take the same-named columns of the first row of the last
+        /// result; a procedure's return value is 0, as that of one that ends without RETURN.
         /// </summary>
         protected List<DataTable> Run(StandInConnection connection, IEnumerable<StandInParameter> parameters, out int changed)
         {
@@ -145,7 +150,9 @@ namespace stubs
                     foreach (var p in list)
                     {
                         string nomeParam = (p.ParameterName ?? "").TrimStart('@');
-                        if (p.Value is DataTable tabela)
+                        if (p.Direction == ParameterDirection.ReturnValue)
+                            p.Value = 0;
+                        else if (p.Value is DataTable tabela)
                             temporarias.Add(Temporaria(connection, nomeParam, tabela));
                         else if (nomeParam != "")
                             sqlite.Parameters.AddWithValue("@" + nomeParam, p.Value);
@@ -153,7 +160,7 @@ namespace stubs
                 }
                 else
                 {
-                    sqlite.CommandText = Traduzir(CommandText, out int marcas);
+                    sqlite.CommandText = Traduzir(CommandText, Posicional, out int marcas);
                     for (int i = 0; i < list.Count; i++)
                     {
                         if (marcas > 0 && i < marcas)
@@ -199,7 +206,7 @@ namespace stubs
                     foreach (var p in list)
                     {
                         string coluna = (p.ParameterName ?? "").TrimStart('@');
-                        if (p.Direction != ParameterDirection.Input && coluna != "" && linha.Table.Columns.Contains(coluna))
+                        if (p.Direction != ParameterDirection.Input && p.Direction != ParameterDirection.ReturnValue && coluna != "" && linha.Table.Columns.Contains(coluna))
                             p.Value = linha[coluna];
                     }
                 }
@@ -213,10 +220,10 @@ namespace stubs
         }
 
         /// <summary>
-        /// T-SQL as SQLite takes it: ? markers become @p1, @p2, ... in order, and + beside a
-        /// string literal becomes ||. Text inside quotes stays as it is.
+        /// T-SQL as SQLite takes it: ? markers become @p1, @p2, ... in order where they are
+        /// positional, and + beside a string literal becomes ||. Text inside quotes stays as it is.
         /// </summary>
-        private static string Traduzir(string sql, out int marcas)
+        private static string Traduzir(string sql, bool posicional, out int marcas)
         {
             var saida = new StringBuilder();
             bool aspas = false;
@@ -229,7 +236,7 @@ namespace stubs
                 if (aspas || (c != '?' && c != '+'))
                     saida.Append(c);
                 else if (c == '?')
-                    saida.Append("@p" + ++marcas);
+                    saida.Append(posicional ? "@p" + ++marcas : "?");
                 else
                     saida.Append(Vizinho(sql, i, -1) == '\'' || Vizinho(sql, i, 1) == '\'' ? "||" : "+");
             }

@@ -33,8 +33,8 @@ namespace tests
             var con = Banco.Con();
             var query = new dbquery { paginacao = true, paginacaoini = 1 };
             query.TabelaAdd("item");
-            query.Campo_Add("nome");
             query.filtroAdd("id", dbquery.tipoFiltro.igual, "", false);
+            query.Campo_Add("nome");
             con.ParameterAdd("item.id", (int?)2);
             query.TabelaAdd("pedido");
             query.refer_Add("item_id", "id", "item", "", false);
@@ -137,15 +137,18 @@ namespace tests
         {
             Banco.Sql("drop table if exists conta; create table conta (id integer)");
             var con = Banco.Con();
+            con.OpenConection();
             con.BeginTransaction();
             con.BeginTransaction();
             con.ExecuteNonQuery("insert into conta values (1)");
             con.CommitTransaction();
             con.CommitTransaction();
             con.CloseConection();
+            con.CloseConection();
             con.BeginTransaction();
             con.ExecuteNonQuery("insert into conta values (2)");
             con.RollbackTransaction();
+            Assert.Single(con.ExecuteQuery("select id from conta").Rows);
             con.CloseConection();
             Assert.True(con.IsTransactionRollBack());
             Assert.Equal(1, Banco.Consulta("select id from conta").Rows.Count);

@@ -9,6 +9,8 @@ namespace tests
 {
     public class DbContextcsTests
     {
+        static DbContextcsTests() => Banco.Con();
+
         class Contexto : DbContextcs
         {
         }
@@ -27,8 +29,8 @@ namespace tests
             var ctx = new Contexto();
             var query = new dbquery();
             query.TabelaAdd("item");
-            query.Campo_Add("nome");
             query.filtroAdd("id", dbquery.tipoFiltro.conteudo, "item.id > 0", false);
+            query.Campo_Add("nome");
             query.filtroAdd("nome", dbquery.tipoFiltro.igual, "", false);
             ctx.ParameterAdd("item.nome", "b");
             Assert.Equal("b", ((DataRow)Assert.Single(ctx.ExecuteQuery(query).Rows))["nome"]);
@@ -58,6 +60,12 @@ namespace tests
             var ctx = new Contexto();
             ctx.ParameterAdd("min", (int?)2);
             Assert.Equal("b", ((DataRow)Assert.Single(ctx.ExecuteProcedureDT("itens").Rows))["nome"]);
+            ctx.BeginTransaction();
+            ctx.ParameterClear();
+            ctx.ParameterAdd("min", (int?)1);
+            Assert.Equal(2, ctx.ExecuteProcedureDTtrans("itens").Rows.Count);
+            ctx.CommitTransaction();
+            ctx.CloseConection();
         }
 
         [Fact]
@@ -87,10 +95,12 @@ namespace tests
         {
             Banco.Sql("drop table if exists movimento; create table movimento (id integer)");
             var ctx = new Contexto();
+            ctx.OpenConection();
             ctx.BeginTransaction();
             ctx.ExecuteNonQuery("insert into movimento values (1)");
             Assert.Equal(1, ctx.ExecuteQuery("select id from movimento").Rows.Count);
             ctx.RollbackTransaction();
+            ctx.CloseConection();
             ctx.CloseConection();
             Assert.True(ctx.IsTransactionRollBack());
             Assert.Equal(0, Banco.Consulta("select id from movimento").Rows.Count);
@@ -101,7 +111,12 @@ namespace tests
         {
             Banco.Sql("drop table if exists agenda; create table agenda (id integer)");
             Banco.Proc("agenda_nova", "insert into agenda values (1), (2)");
-            Assert.Equal(2, new Contexto().execStoredProcedure("agenda_nova"));
+            var ctx = new Contexto();
+            Assert.Equal(2, ctx.execStoredProcedure("agenda_nova"));
+            ctx.OpenConection();
+            Assert.ThrowsAny<Exception>(() => ctx.execStoredProcedure("agenda_nova"));
+            Assert.Equal(2, ctx.ExecuteQuery("select id from agenda").Rows.Count);
+            ctx.CloseConection();
         }
     }
 }

@@ -101,7 +101,7 @@ namespace ralvelin.com.conexao
             int np = 0;
             foreach (tabela t in query._conteudo.tabelas)
             {
-                t.nome = t.nome.Replace(".", "..");
+                t.nome = t.nome.Replace("..", ".").Replace(".", "..");
                 seqF = seqF + " " + t.join + " " + t.nome;
                 seqW = "on";
                 foreach (campo c in t.campos)
@@ -167,7 +167,8 @@ namespace ralvelin.com.conexao
                     else if ((col.ToUpper().IndexOf((t.nome + "." + c.nome + ",").ToUpper()) == -1))
                         col += col_2 + t.nome + "." + c.nome;
 
-                    col_2 = ",";
+                    if (col != "")
+                        col_2 = ",";
 
                     if (c.filtro)
                     {
@@ -336,12 +337,11 @@ namespace ralvelin.com.conexao
         {
             if (nrTransaction == 0)
             {
-                CN.Open();
+                OpenConection();
                 TR = CN.BeginTransaction();
                 CM.Transaction = TR;
 
                 m_IsTransactionRollBack = false;
-                nrConnection = 1;
             }
 
             ++nrTransaction;
@@ -355,7 +355,6 @@ namespace ralvelin.com.conexao
             {
                 TR.Commit();
                 CM.Transaction = null;
-                nrConnection = 1;
             }
             else if (nrTransaction < 0)
                 throw new Exception("Quantidade inválida de transações registrada.");
@@ -368,7 +367,6 @@ namespace ralvelin.com.conexao
                 TR.Rollback();
                 CM.Transaction = null;
                 m_IsTransactionRollBack = true;
-                CN.Close();
             }
             
             nrTransaction = 0;
@@ -632,6 +630,7 @@ namespace ralvelin.com.conexao
                 sLinha = sLinha + DRSQLxml.ReadOuterXml();
             }
 
+            DRSQLxml.Close();
             CNSQL.Close();
 
             return sLinha;
@@ -728,6 +727,8 @@ namespace ralvelin.com.conexao
                 this.ParameterAddSQL(paramName, (System.Nullable<int>)valor);
             else if (type == typeof(System.Nullable<DateTime>) || type == typeof(DateTime))
                 this.ParameterAddSQL(paramName, (System.Nullable<DateTime>)valor);
+            else if (type == typeof(System.Nullable<double>) || type == typeof(double))
+                CMSQL.Parameters.AddWithValue(paramName, typeof(System.Double)).Value = (System.Nullable<double>)valor;
             else
                 CMSQL.Parameters.AddWithValue(paramName, type).Value = valor;
         }
@@ -862,7 +863,7 @@ namespace ralvelin.com.conexao
                 dbAberto = true;
             }
 
-            CM.Parameters.Add("P_RETORNO", OleDbType.VarChar, 200).Direction = ParameterDirection.ReturnValue;
+            CM.Parameters.Add("P_RETORNO", OleDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
             {
@@ -880,7 +881,11 @@ namespace ralvelin.com.conexao
             if (_P_RETORNO != "")
             {
                 if (_P_RETORNO.IndexOf("RET") == -1)
+                {
+                    if (dbAberto)
+                        CloseConection();
                     throw new Exception(_P_RETORNO);
+                }
 
                 iRetorno = Convert.ToInt32(_P_RETORNO.Replace("RET", ""));
             }
@@ -1036,7 +1041,11 @@ namespace ralvelin.com.conexao
 
             String _P_RETORNO = CM.Parameters["P_RETORNO"].Value.ToString();
             if (_P_RETORNO != "" & _P_RETORNO.IndexOf("RET") == -1)
+            {
+                if (dbAberto)
+                    CN.Close();
                 throw new Exception(_P_RETORNO);
+            }
 
             DT = DS.Tables[0];
 
@@ -1067,7 +1076,7 @@ namespace ralvelin.com.conexao
             DS.Clear();
             DS.EnforceConstraints = false;
 
-            CM.Parameters.Add("P_RETORNO", OleDbType.VarChar, 200).Direction = ParameterDirection.ReturnValue;
+            CM.Parameters.Add("P_RETORNO", OleDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
             {

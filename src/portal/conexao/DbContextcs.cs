@@ -78,7 +78,7 @@ namespace ralvelin.portal.conexao
             int ir = 0;
             foreach (tabela tab in query._conteudo.tabelas)
             {
-                tab.nome = tab.nome.Replace(".", "..");
+                tab.nome = tab.nome.Replace("..", ".").Replace(".", "..");
 
                 vsDe += " " + tab.join + " " + tab.nome;
                 vsOn = "on";
@@ -153,7 +153,8 @@ namespace ralvelin.portal.conexao
                     {
                         sCampos = sCampos + vsDes + tab.nome + "." + cpo.nome;
                     }
-                    vsDes = ",";
+                    if (sCampos != "")
+                        vsDes = ",";
 
                     if (cpo.filtro)
                     {
@@ -181,19 +182,19 @@ namespace ralvelin.portal.conexao
                                         if (CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].Value != null)
                                         {
                                             CM.Parameters.AddWithValue(CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].ParameterName, CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].Value);
-                                            CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].ParameterName = "?";
+                                            CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].ParameterName = "@p" + nroparam + "_1";
                                         }
 
                                         if (CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].Value != null)
                                         {
                                             CM.Parameters.AddWithValue(CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].ParameterName, CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].Value);
-                                            CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].ParameterName = "?";
+                                            CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].ParameterName = "@p" + nroparam + "_2";
                                         }
                                     }
                                     else
                                     {
                                         CM.Parameters.AddWithValue(CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].ParameterName, CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].Value);
-                                        CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].ParameterName = "?";
+                                        CM.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].ParameterName = "@p" + nroparam;
                                     }
                                 }
                             }
@@ -228,33 +229,33 @@ namespace ralvelin.portal.conexao
 
                             if (cpo.tipoFiltro == dbquery.tipoFiltro.like)
                             {
-                                sWhere = sWhere + " " + sWhereCampos + "  upper(" + tab.nome + "." + cpo.nome + ") " + sOperador + " '%' + UPPER(?) + '%'";
+                                sWhere = sWhere + " " + sWhereCampos + "  upper(" + tab.nome + "." + cpo.nome + ") " + sOperador + " '%' + UPPER(@p" + nroparam + ") + '%'";
                                 sWhereCampos = "and";
                             }
                             else if (cpo.tipoFiltro == dbquery.tipoFiltro.entre)
                             {
                                 if ((CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].Value != null & CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].Value != null))
                                 {
-                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " >= ? and " + tab.nome + "." + cpo.nome + " <= ?";
+                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " >= @p" + nroparam + "_1 and " + tab.nome + "." + cpo.nome + " <= @p" + nroparam + "_2";
                                     sWhereCampos = "and";
                                 }
 
                                 if ((CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].Value == null & CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].Value != null))
                                 {
-                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " = ? ";
+                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " = @p" + nroparam + "_2 ";
                                     sWhereCampos = "and";
                                 }
 
                                 if ((CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "1"].Value != null & CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome + "2"].Value == null))
                                 {
-                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " = ? ";
+                                    sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " = @p" + nroparam + "_1 ";
                                     sWhereCampos = "and";
                                 }
 
                             }
                             else if (cpo.tipoFiltro == dbquery.tipoFiltro.em)
                             {
-                                sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " in (?)";
+                                sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " in (@p" + nroparam + ")";
                                 sWhereCampos = "and";
 
                             }
@@ -270,7 +271,7 @@ namespace ralvelin.portal.conexao
                             }
                             else
                             {
-                                sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " " + sOperador + " ?";
+                                sWhere = sWhere + " " + sWhereCampos + " " + tab.nome + "." + cpo.nome + " " + sOperador + " @p" + nroparam;
                                 sWhereCampos = "and";
                             }
 
@@ -327,11 +328,10 @@ namespace ralvelin.portal.conexao
         {
             if (nrTransaction == 0)
             {
-                CN.Open();
+                OpenConection();
                 TR = CN.BeginTransaction();
                 CM.Transaction = TR;
                 m_IsTransactionRollBack = false;
-                nrConnection = 1;
             }
             nrTransaction = nrTransaction + 1;
         }
@@ -343,7 +343,6 @@ namespace ralvelin.portal.conexao
             {
                 TR.Commit();
                 CM.Transaction = null;
-                nrConnection = 1;
             }
             else if (nrTransaction < 0)
             {
@@ -358,7 +357,6 @@ namespace ralvelin.portal.conexao
                 TR.Rollback();
                 CM.Transaction = null;
                 m_IsTransactionRollBack = true;
-                CN.Close();
             }
             nrTransaction = 0;
         }
@@ -612,6 +610,7 @@ namespace ralvelin.portal.conexao
                 saida += sDR.ReadOuterXml();
             }
 
+            sDR.Close();
             CNSQL.Close();
             return saida;
         }
@@ -682,7 +681,7 @@ namespace ralvelin.portal.conexao
                 bFecha = true;
             }
 
-            CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.ReturnValue;
+            CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
             {
@@ -701,6 +700,8 @@ namespace ralvelin.portal.conexao
             {
                 if (rtn.IndexOf("RET") == -1)
                 {
+                    if (bFecha)
+                        CloseConection();
                     throw new Exception(rtn);
                 }
                 else
@@ -868,6 +869,8 @@ namespace ralvelin.portal.conexao
             {
                 if (rtn.IndexOf("RET") == -1)
                 {
+                    if (bFecha)
+                        CN.Close();
                     throw new Exception(rtn);
                 }
             }
@@ -898,7 +901,7 @@ namespace ralvelin.portal.conexao
             DataTable DT = new DataTable();
             DS1.Clear();
             DS1.EnforceConstraints = false;
-            CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.ReturnValue;
+            CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
             {
@@ -934,21 +937,24 @@ namespace ralvelin.portal.conexao
         public int execStoredProcedure(string spName)
         {
             int result = 0;
+            bool bFecha = false;
             try
             {
                 CN.Open();
+                bFecha = true;
                 SqlCommand sqlAperC = CN.CreateCommand();
                 sqlAperC.CommandType = CommandType.StoredProcedure;
                 sqlAperC.CommandText = spName;
                 result = sqlAperC.ExecuteNonQuery();
             }
-            catch (Exception erro)
+            catch (Exception)
             {
-                erro.GetBaseException();
+                throw;
             }
             finally
             {
-                CN.Close();
+                if (bFecha)
+                    CN.Close();
             }
             return result;
         }
