@@ -130,7 +130,8 @@ namespace stubs
         /// <summary>
         /// Runs the command on the connection, inside its open transaction, and gives every result
         /// as a table. Output parameters take the same-named columns of the first row of the last
-        /// result; a procedure's return value is 0, as that of one that ends without RETURN.
+        /// result; a procedure's return value is the integer in its column RETURN there, or 0, as
+        /// that of one that ends without RETURN.
         /// </summary>
         protected List<DataTable> Run(StandInConnection connection, IEnumerable<StandInParameter> parameters, out int changed)
         {
@@ -206,7 +207,9 @@ namespace stubs
                     foreach (var p in list)
                     {
                         string coluna = (p.ParameterName ?? "").TrimStart('@');
-                        if (p.Direction != ParameterDirection.Input && p.Direction != ParameterDirection.ReturnValue && coluna != "" && linha.Table.Columns.Contains(coluna))
+                        if (p.Direction == ParameterDirection.ReturnValue && linha.Table.Columns.Contains("RETURN"))
+                            p.Value = Convert.ToInt32(linha["RETURN"]);
+                        else if (p.Direction != ParameterDirection.Input && p.Direction != ParameterDirection.ReturnValue && coluna != "" && linha.Table.Columns.Contains(coluna))
                             p.Value = linha[coluna];
                     }
                 }

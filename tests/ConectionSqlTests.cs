@@ -93,6 +93,7 @@ namespace tests
             Banco.Proc("apaga", "delete from fila where id = @id");
             Banco.Proc("apaga_todos", "delete from fila where id > 1");
             Banco.Proc("autoriza", "update fila set conta = @conta; select 'A' || @conta as conta, 'P1' as protocolo");
+            Banco.Proc("conta", "select count(*) as RETURN from fila where conta = @conta");
             var con = Banco.Con();
             con.ParameterAdd("id", (int?)3);
             Assert.Equal(1, con.ExecuteNonQueryProc("apaga"));
@@ -104,6 +105,11 @@ namespace tests
             Assert.Equal(1, con.ExecuteProcedureAutBank("autoriza", "conta", ref conta, "protocolo", ref protocolo));
             Assert.Equal("A9", conta);
             Assert.Equal("P1", protocolo);
+            con.ParameterClear();
+            con.ParameterAdd("conta", "9");
+            con.ParameterReturnAdd("total", typeof(int));
+            con.ExecuteNonQueryProc("conta");
+            Assert.Equal(1, con.CM.Parameters["total"].Value);
         }
 
         [Fact]
