@@ -88,15 +88,12 @@ namespace ralvelin.com.conexao
             string sql = ""; //frase sql
             string col = ""; //colunas
             string col_2 = ""; //colunas
-            string tab = ""; //tabela
             string whe = ""; //Where
             string wheseq = "where"; //para saber se
             string seqF = "from"; //para saber as linhas do From
             string seqW = "on"; //para saber as linhas do where
-            int seq = 0; //para saber as linhas do select
-            int seq2 = 1;//para contar os parametros
             int seqp = 0;//para contar os parametros
-            CMtemp = (OleDbCommand)CM.Clone();
+            CMtemp = CM.Clone();
             CM.Parameters.Clear();
             int np = 0;
             foreach (tabela t in query._conteudo.tabelas)
@@ -120,7 +117,7 @@ namespace ralvelin.com.conexao
 
                             if (CM.Parameters.Count > np)
                             {
-                                CMtempref = (OleDbCommand)CM.Clone();
+                                CMtempref = CM.Clone();
                                 CM.Parameters.Clear();
                                 int tempp = seqp;
                                 foreach (OleDbParameter tempfiltro1 in CMtempref.Parameters)
@@ -184,7 +181,7 @@ namespace ralvelin.com.conexao
                                     test = true;
                                 else
                                 {
-                                    test = CMtemp.Parameters[t.nome.Replace("..", ".") + "." + c.nome].Value != null ? true : false;
+                                    test = CMtemp.Parameters[t.nome.Replace("..", ".") + "." + c.nome].Value != null;
                                 }
 
                                 if (test == true)
@@ -280,12 +277,10 @@ namespace ralvelin.com.conexao
                                 whe = whe + " " + wheseq + " " + t.nome + "." + c.nome + " " + tipo + " ?";
                                 wheseq = "and";
                             }
-                            seq2++;
                         }
 
                     }
                 }
-                seq++;
             }
 
             if (query.paginacao)
@@ -638,9 +633,7 @@ namespace ralvelin.com.conexao
 
         public DataTable ExecuteProcSQL(String sQuery)
         {
-            string conexaotmp = ConfigurationManager.ConnectionStrings["CON_SQL"].ConnectionString;
-
-            CNSQL = new SqlConnection(conexaotmp);
+            CNSQL = new SqlConnection(ConfigurationManager.ConnectionStrings["CON_SQL"].ConnectionString);
             CMSQL.Connection = CNSQL;
             CMSQL.CommandTimeout = 4000;
 
@@ -818,7 +811,7 @@ namespace ralvelin.com.conexao
 
         public void DR_finaliza()
         {
-            if (CN.State.ToString() == "Open")
+            if (CN.State == ConnectionState.Open)
             {
                 CN.Close();
             }
