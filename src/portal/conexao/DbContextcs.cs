@@ -158,24 +158,24 @@ namespace ralvelin.portal.conexao
 
                     if (cpo.filtro)
                     {
-                        bool var = true;
+                        bool test = true;
                         try
                         {
                             if (cpo.tipoFiltro == dbquery.tipoFiltro.conteudo || cpo.tipoFiltro == dbquery.tipoFiltro.completo)
                             {
-                                var = true;
+                                test = true;
                             }
                             else
                             {
                                 if (cpo.tipoFiltro == dbquery.tipoFiltro.entre)
                                 {
-                                    var = true;
+                                    test = true;
                                 }
                                 else
                                 {
-                                    var = CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].Value != null;
+                                    test = CMtemp.Parameters[tab.nome.Replace("..", ".") + "." + cpo.nome].Value != null;
                                 }
-                                if (var == true)
+                                if (test == true)
                                 {
                                     if (cpo.tipoFiltro == dbquery.tipoFiltro.entre)
                                     {
@@ -203,7 +203,7 @@ namespace ralvelin.portal.conexao
                         {
                             throw new Exception("Gerador de query - Parametro inválido.");
                         }
-                        if (var == true)
+                        if (test == true)
                         {
                             string sOperador = "";
                             if (cpo.tipoFiltro == dbquery.tipoFiltro.igual)
@@ -662,12 +662,12 @@ namespace ralvelin.portal.conexao
 
             CM.CommandType = CommandType.StoredProcedure;
             CM.CommandText = sQuery;
-            int x = CM.ExecuteNonQuery();
+            int iRetorno = CM.ExecuteNonQuery();
             if (bFecha)
             {
                 CloseConection();
             }
-            return x;
+            return iRetorno;
         }
 
         public int ExecuteProcedure(string sQuery)
@@ -694,7 +694,7 @@ namespace ralvelin.portal.conexao
 
             CM.CommandType = CommandType.StoredProcedure;
             CM.CommandText = sQuery;
-            int x = CM.ExecuteNonQuery();
+            int iRetorno = CM.ExecuteNonQuery();
             string rtn = CM.Parameters["P_RETORNO"].Value.ToString();
             if (rtn != "")
             {
@@ -706,7 +706,7 @@ namespace ralvelin.portal.conexao
                 }
                 else
                 {
-                    x = Convert.ToInt32(rtn.Replace("RET", ""));
+                    iRetorno = Convert.ToInt32(rtn.Replace("RET", ""));
                 }
             }
 
@@ -714,7 +714,7 @@ namespace ralvelin.portal.conexao
             {
                 CloseConection();
             }
-            return x;
+            return iRetorno;
         }
 
         public int ExecuteNonQuery(string sQuery)
@@ -728,13 +728,13 @@ namespace ralvelin.portal.conexao
 
             CM.CommandType = CommandType.Text;
             CM.CommandText = sQuery;
-            int x = CM.ExecuteNonQuery();
+            int iRetorno = CM.ExecuteNonQuery();
 
             if (bFecha)
             {
                 CloseConection();
             }
-            return x;
+            return iRetorno;
         }
 
         public int ExecuteProcedure(string sQuery, string intParamRet, string strParamRet, ref string strMsgErro)
@@ -765,14 +765,14 @@ namespace ralvelin.portal.conexao
             }
 
             CM.ExecuteNonQuery();
-            int x;
+            int iRetorno;
             if (intParamRet != "")
             {
-                x = Convert.ToInt32(CM.Parameters[intParamRet].Value);
+                iRetorno = Convert.ToInt32(CM.Parameters[intParamRet].Value);
             }
             else
             {
-                x = 0;
+                iRetorno = 0;
             }
 
             if (strParamRet != "")
@@ -787,7 +787,7 @@ namespace ralvelin.portal.conexao
             {
                 CloseConection();
             }
-            return x;
+            return iRetorno;
         }
 
         public int ExecuteProcedureAutBank(string sQuery, string strINParam1, ref string strOUTParam1, string strINParam2, ref string strOUTParam2)
@@ -814,7 +814,7 @@ namespace ralvelin.portal.conexao
                 CM.Parameters[strINParam2].Size = 200;
             }
 
-            int i = CM.ExecuteNonQuery();
+            int iRetorno = CM.ExecuteNonQuery();
 
             if (strINParam1 != "")
             {
@@ -829,12 +829,12 @@ namespace ralvelin.portal.conexao
             {
                 CloseConection();
             }
-            return i;
+            return iRetorno;
         }
 
         public DataTable ExecuteProcedureDT(string sQuery)
         {
-            DataSet DS1 = new DataSet();
+            DataSet DS = new DataSet();
             DataTable DT = new DataTable();
 
             bool bFecha = false;
@@ -846,8 +846,8 @@ namespace ralvelin.portal.conexao
                 CN.Open();
             }
 
-            DS1.Clear();
-            DS1.EnforceConstraints = false;
+            DS.Clear();
+            DS.EnforceConstraints = false;
             CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
@@ -862,7 +862,7 @@ namespace ralvelin.portal.conexao
             CM.CommandText = sQuery;
             CM.CommandType = CommandType.StoredProcedure;
             DA = new SqlDataAdapter(CM);
-            DA.Fill(DS1);
+            DA.Fill(DS);
 
             string rtn = CM.Parameters["P_RETORNO"].Value.ToString();
             if (rtn != "")
@@ -875,13 +875,13 @@ namespace ralvelin.portal.conexao
                 }
             }
 
-            DT = DS1.Tables[0];
+            DT = DS.Tables[0];
 
             if (bFecha)
                 CN.Close();
 
-            DS1.Dispose();
-            DS1 = null;
+            DS.Dispose();
+            DS = null;
             DA.Dispose();
             DA = null;
             return DT;
@@ -897,10 +897,10 @@ namespace ralvelin.portal.conexao
                 CN.Open();
             }
 
-            DataSet DS1 = new DataSet();
+            DataSet DS = new DataSet();
             DataTable DT = new DataTable();
-            DS1.Clear();
-            DS1.EnforceConstraints = false;
+            DS.Clear();
+            DS.EnforceConstraints = false;
             CM.Parameters.Add("P_RETORNO", SqlDbType.VarChar, 200).Direction = ParameterDirection.Output;
 
             for (int i = 0; i < CM.Parameters.Count; i++)
@@ -915,7 +915,7 @@ namespace ralvelin.portal.conexao
             CM.CommandText = sQuery;
             CM.CommandType = CommandType.StoredProcedure;
             DA = new SqlDataAdapter(CM);
-            DA.Fill(DS1);
+            DA.Fill(DS);
 
             string rtn = CM.Parameters["P_RETORNO"].Value.ToString();
             if (rtn != "")
@@ -926,10 +926,10 @@ namespace ralvelin.portal.conexao
                 }
             }
 
-            DT = DS1.Tables[0];
+            DT = DS.Tables[0];
             
-            DS1.Dispose();
-            DS1 = null;
+            DS.Dispose();
+            DS = null;
 
             return DT;
         }
