@@ -70,7 +70,6 @@ namespace ralvelin.portal.conexao
             string sWhereCampos = "where";
             string vsDe = "from";
             string vsOn = "on";
-            int i = 0;
             int nroparam = 1;
             int p = 0;
             CMtemp = CM.Clone();
@@ -282,7 +281,6 @@ namespace ralvelin.portal.conexao
 
                     }
                 }
-                i = i + 1;
             }
             if (query.paginacao)
             {
@@ -646,7 +644,7 @@ namespace ralvelin.portal.conexao
 
         public void DR_finaliza()
         {
-            if (CN.State.ToString() == "Open")
+            if (CN.State == ConnectionState.Open)
                 CN.Close();
         }
 
@@ -750,17 +748,14 @@ namespace ralvelin.portal.conexao
             CM.CommandType = CommandType.StoredProcedure;
             CM.CommandText = sQuery;
 
-            ParameterDirection d;
             if (intParamRet != "")
             {
-                d = ParameterDirection.Output;
-                CM.Parameters.Add(new SqlParameter(intParamRet, SqlDbType.Int)).Direction = d;
+                CM.Parameters.Add(new SqlParameter(intParamRet, SqlDbType.Int)).Direction = ParameterDirection.Output;
             }
 
             if (strParamRet != "")
             {
-                d = ParameterDirection.Output;
-                CM.Parameters.Add(new SqlParameter(strParamRet, SqlDbType.VarChar)).Direction = d;
+                CM.Parameters.Add(new SqlParameter(strParamRet, SqlDbType.VarChar)).Direction = ParameterDirection.Output;
                 CM.Parameters[strParamRet].Size = 200;
             }
 
@@ -946,10 +941,6 @@ namespace ralvelin.portal.conexao
                 sqlAperC.CommandType = CommandType.StoredProcedure;
                 sqlAperC.CommandText = spName;
                 result = sqlAperC.ExecuteNonQuery();
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
